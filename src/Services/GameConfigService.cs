@@ -82,8 +82,8 @@ public static class GameConfigService
             // DirectX is stored as int
             obj["application"]!["maxshader"] = (int)newConfig.DirectX;
 
-            obj["application"]!["screenwidth"] = newConfig.Resolution.width;
-            obj["application"]!["screenheight"] = newConfig.Resolution.height;
+            obj["application"]!["screenwidth"] = newConfig.Resolution.Width;
+            obj["application"]!["screenheight"] = newConfig.Resolution.Height;
 
             obj["application"]!["fullscreen"] = newConfig.Fullscreen;
         
