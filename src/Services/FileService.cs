@@ -138,6 +138,8 @@ public static class FileService
             {
                 ArrayPool<byte>.Shared.Return(buffer);
             }
+            // Closed before the move: Windows cannot move a file that is open without delete sharing.
+            await localStream.DisposeAsync();
 
             // The running updater's own file is locked, so its update is left as .upd
             // Any other file is overwritten
