@@ -338,7 +338,8 @@ public partial class MainViewModel : ObservableObject
             var startInfo = new ProcessStartInfo
             {
                 UseShellExecute = true,
-                Verb = "runas",
+                // Elevation by verb exists only on Windows; other shells refuse every verb but open.
+                Verb = OperatingSystem.IsWindows() ? "runas" : "",
                 FileName = ".\\Patcher.exe",
                 WindowStyle = ProcessWindowStyle.Hidden,
                 Arguments = $"/pid{Environment.ProcessId}",
