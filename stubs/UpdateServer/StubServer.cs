@@ -39,7 +39,8 @@ public static partial class StubServer
             byte[] body;
             if (manifest.Success && Directory.Exists(Path.Combine(root, manifest.Groups[1].Value)))
                 body = BuildManifest(root, manifest.Groups[1].Value);
-            else if (file.StartsWith(root + Path.DirectorySeparatorChar) && File.Exists(file))
+            // Only files inside a channel's or the news folder, not the data folder's own files.
+            else if (file.StartsWith(root + Path.DirectorySeparatorChar) && Path.GetDirectoryName(file) != root && File.Exists(file))
                 body = await File.ReadAllBytesAsync(file);
             else
             {
