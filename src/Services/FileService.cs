@@ -19,7 +19,8 @@ public static class FileService
 {
     /// <summary>
     /// Returns every manifest file whose local MD5 differs from the manifest hash or whose file is
-    /// missing. A file listed in two manifests is hashed and may be collected twice.
+    /// missing. A file listed in two manifests is hashed twice but collected once, so no two download
+    /// workers write the same file.
     /// </summary>
     public static async Task<IReadOnlyCollection<FileUpdateInfoV2>> CollectUpdates(
         IList<ChannelManifestV2> manifests,
@@ -76,7 +77,7 @@ public static class FileService
         // Send last update progress just in case
         filesProgress?.Report((processedCount, totalCount));
         
-        return filesToUpdate;
+        return filesToUpdate.DistinctBy(file => file.Path).ToList();
     }
 
     /// <summary>

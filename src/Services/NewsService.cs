@@ -65,9 +65,12 @@ public static class NewsService
         if (filePath is null)
             return;
 
-        Directory.CreateDirectory(dir);
-        await using var fs = File.Create(filePath);
-        bitmap.Save(fs);
+        // The image URL may name a subfolder of the cache folder.
+        Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+        // Written aside and then moved over, so an interrupted write leaves no truncated image.
+        await using (var fs = File.Create(filePath + ".tmp"))
+            bitmap.Save(fs);
+        File.Move(filePath + ".tmp", filePath, true);
     }
 
     private static string? GetPathInside(string dir, string fileName)
@@ -164,8 +167,10 @@ public static class NewsService
 
         Directory.CreateDirectory(dir);
 
-        await using var fs = File.Create(configPath);
-        await JsonSerializer.SerializeAsync(fs, manifest, jsonOptions, ct);
+        // Written aside and then moved over, so an interrupted write leaves the old cache whole.
+        await using (var fs = File.Create(configPath + ".tmp"))
+            await JsonSerializer.SerializeAsync(fs, manifest, jsonOptions, ct);
+        File.Move(configPath + ".tmp", configPath, true);
     }
 
 
@@ -216,10 +221,10 @@ public static class NewsService
         // The cache is overwritten before the yield, so the next start shows this copy first even
         // if the consumer stops here.
         await WriteManifestCache(remote, ct);
-        // Record equality decides whether the server copy is shown again; Items and Bitmap take
-        // part in it, so a list or image field compared by reference can make equal content count
-        // as different.
-        if (!remote.Equals(cachedRemote))
+        // The server copy is shown again only when its items differ. Items are compared one by
+        // one without their bitmaps, since the list and each loaded image compare by reference.
+        if (cachedRemote is null || !remote.Items.Select(i => i with { Bitmap = null })
+                .SequenceEqual(cachedRemote.Items.Select(i => i with { Bitmap = null })))
             yield return remote;
     }
 }

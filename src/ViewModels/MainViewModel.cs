@@ -102,12 +102,14 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private static async Task SelectLanguage(GameLanguage newLanguage)
+    private async Task SelectLanguage(GameLanguage newLanguage)
     {
         try
         {
             var newGameConfig = await GameConfigService.Read() with { Language = newLanguage };
             await GameConfigService.Write(newGameConfig);
+            // The settings build on this cache, so a later change keeps the new language.
+            currentGameConfig = newGameConfig;
             await MessageBoxManager.GetMessageBoxStandard("Information", "Language successfully changed", ButtonEnum.Ok, Icon.Success)
                 .ShowAsync();
         }
@@ -405,10 +407,11 @@ public partial class MainViewModel : ObservableObject
         {
             try
             {
-                await GameConfigService.Write(newGameConfig);
-                // The cache is updated only after the write succeeds. If the write fails, the
-                // catch reloads from disk and the UI goes back to the stored values.
+                // The cache is updated before the write, so a change made while it is pending
+                // builds on this one. If the write fails, the catch reloads from disk and the UI
+                // goes back to the stored values.
                 currentGameConfig = newGameConfig;
+                await GameConfigService.Write(newGameConfig);
             }
             catch (Exception ex)
             {
@@ -431,25 +434,36 @@ public partial class MainViewModel : ObservableObject
 
     async partial void OnSelectedGameChannelOptionChanged(GameChannel value)
     {
-        // A change to the current channel does nothing. That covers the assignment made during
-        // Update.
-        if (config.GameChannel != value)
+        // This async void handler catches its own errors, which would otherwise end the launcher:
+        // a switch before Update has read the config, or a failed download.
+        try
         {
-            config = config with { GameChannel = value };
-            CanPlay = false;
+            // A change to the current channel does nothing. That covers the assignment made during
+            // Update.
+            if (config.GameChannel != value)
+            {
+                config = config with { GameChannel = value };
+                CanPlay = false;
 
-            // The new channel is saved before the download, so if the download fails it is still
-            // selected on the next start. Exceptions are not caught in this async void handler.
-            await UpdaterConfigService.Write(config);
+                // The new channel is saved before the download, so if the download fails it is
+                // still selected on the next start.
+                await UpdaterConfigService.Write(config);
 
-            await FileService.CheckAndUpdateChannels([config.GameChannel], progress);
+                await FileService.CheckAndUpdateChannels([config.GameChannel], progress);
 
-            var manifestList = await ManifestService.GetManifests([config.GameChannel]);
-            manifest = manifestList.First();
+                var manifestList = await ManifestService.GetManifests([config.GameChannel]);
+                manifest = manifestList.First();
 
-            CanPlay = true;
+                CanPlay = true;
 
-            _ = ShowChangedFeedback(v => GameChannelSaved = v);
+                _ = ShowChangedFeedback(v => GameChannelSaved = v);
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Error while changing channel");
+            await MessageBoxManager.GetMessageBoxStandard("Updater error", "Error while changing channel: " + ex.Message, ButtonEnum.Ok, Icon.Error)
+                .ShowAsync();
         }
     }
 

@@ -90,6 +90,20 @@ public class JobTests
         Assert.Equal(GameChannel.Test, (await UpdaterConfigService.Read()).GameChannel);
         Assert.True(File.Exists("Data/test.pak"));
         Assert.True(viewModel.CanPlay);
+
+        // A channel the server does not have ends in the error dialog, with the launcher still open.
+        Directory.Move(Path.Combine(Stage.Data, "legacy"), Path.Combine(Stage.Data, "legacy.gone"));
+        try
+        {
+            var dialog = Stage.AnswerDialog();
+            viewModel.SelectedGameChannelOption = GameChannel.Legacy;
+            Assert.Contains("Error while changing channel: ", await dialog);
+        }
+        finally
+        {
+            Directory.Move(Path.Combine(Stage.Data, "legacy.gone"), Path.Combine(Stage.Data, "legacy"));
+        }
+        Assert.False(viewModel.CanPlay);
     }
 
     [AvaloniaFact]
@@ -118,6 +132,14 @@ public class JobTests
         Assert.Equal("de_DE", (string?)application["language"]);
         Assert.Equal(7, (int)application["volume"]!);
         Assert.True(viewModel.ResolutionSaved);
+
+        // A language set by its command stays when another setting is changed afterwards.
+        var dialog = Stage.AnswerDialog();
+        await viewModel.SelectLanguageCommand.ExecuteAsync(GameLanguage.fr_FR);
+        Assert.Contains("Language successfully changed", await dialog);
+        viewModel.Fullscreen = false;
+        await Stage.Until(() => File.ReadAllText(configPath).Contains("\"fullscreen\": false"));
+        Assert.Equal("fr_FR", (string?)JsonNode.Parse(File.ReadAllText(configPath))!["application"]!["language"]);
     }
 
     [AvaloniaFact]
@@ -130,7 +152,8 @@ public class JobTests
         await Stage.Until(() => !news.IsLoading);
         var pinned = Assert.Single(news.StaticNewsItems);
         Assert.True(pinned.HasImage);
-        Assert.True(File.Exists(Path.Combine(Stage.Temp, "tmp", AppDomain.CurrentDomain.FriendlyName, "placeholder.png")));
+        // The image lies in a subfolder on the server, and so in the cache.
+        Assert.True(File.Exists(Path.Combine(Stage.Temp, "tmp", AppDomain.CurrentDomain.FriendlyName, "images", "placeholder.png")));
         Assert.Equal(5, news.NewsItems.Count);
         Assert.DoesNotContain(news.NewsItems, item => item.Title == "Last year's event");
         Assert.True(news.ShowCarousel);

@@ -120,7 +120,8 @@ public class RuleTests
             new("Data/missing.pak", hash, 4, null, url),
         ]);
 
-        var collected = await FileService.CollectUpdates([manifest]);
+        // The same manifest twice: a file that two channels list is collected once.
+        var collected = await FileService.CollectUpdates([manifest, manifest]);
 
         Assert.Equal(["changed.pak", "Data/missing.pak"], collected.Select(file => file.Path).Order());
     }
