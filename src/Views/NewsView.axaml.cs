@@ -29,8 +29,8 @@ public partial class NewsView : UserControl
     private bool isPointerOverCarousel;
     private bool isPointerPressedOnCarousel;
     private bool isDraggingCarousel;
-    private double dragStartPointerX;
-    private double lastPointerX;
+    private double dragStartPointerY;
+    private double lastPointerY;
     private DateTime resumeAtUtc;
 
     public NewsView()
@@ -138,10 +138,8 @@ public partial class NewsView : UserControl
         }
 
         isPointerPressedOnCarousel = true;
-        // Despite the X names, these fields hold the vertical pointer position, since the carousel
-        // scrolls vertically.
-        dragStartPointerX = e.GetPosition(carouselViewport).Y;
-        lastPointerX = dragStartPointerX;
+        dragStartPointerY = e.GetPosition(carouselViewport).Y;
+        lastPointerY = dragStartPointerY;
     }
 
     private void OnCarouselPointerMoved(object? sender, PointerEventArgs e)
@@ -151,10 +149,10 @@ public partial class NewsView : UserControl
             return;
         }
 
-        var pointerX = e.GetPosition(carouselViewport).Y;
+        var pointerY = e.GetPosition(carouselViewport).Y;
         // A 4-pixel threshold lets a small jitter during a click still reach the item button
         // instead of turning into a drag.
-        if (!isDraggingCarousel && Math.Abs(pointerX - dragStartPointerX) < 4)
+        if (!isDraggingCarousel && Math.Abs(pointerY - dragStartPointerY) < 4)
         {
             return;
         }
@@ -167,12 +165,12 @@ public partial class NewsView : UserControl
         }
 
         isDraggingCarousel = true;
-        var deltaX = pointerX - lastPointerX;
-        lastPointerX = pointerX;
+        var deltaY = pointerY - lastPointerY;
+        lastPointerY = pointerY;
 
-        if (Math.Abs(deltaX) > 0)
+        if (Math.Abs(deltaY) > 0)
         {
-            MoveCarousel(deltaX);
+            MoveCarousel(deltaY);
             // Marking drag moves handled stops the item button underneath from treating the drag
             // as a click; releases are marked handled for the same reason.
             e.Handled = true;
@@ -231,14 +229,14 @@ public partial class NewsView : UserControl
         }
     }
 
-    private void MoveCarousel(double deltaX)
+    private void MoveCarousel(double deltaY)
     {
         if (!canRotateCarousel || loopHeight <= 0)
         {
             return;
         }
 
-        offset += deltaX;
+        offset += deltaY;
 
         // Keeps offset in (-loopHeight, 0]. Example: loopHeight 500, offset -499.8, delta -0.3
         // gives -500.1, wrapped to -0.1. Loops rather than a single step because a wheel or drag
