@@ -477,22 +477,19 @@ public partial class MainViewModel : ObservableObject
 
     partial void OnSelectedDirectXOptionChanged(ConfigOption<GameDirectX>? value)
     {
-        var directX = value?.Value;
-        _ = UpdateGameConfig(directX: directX);
+        _ = UpdateGameConfig(directX: value?.Value);
         _ = ShowChangedFeedback(v => DirectXSaved = v);
     }
 
     partial void OnSelectedResolutionOptionChanged(ConfigOption<(int Width, int Height)>? value)
     {
-        var resolution = value?.Value;
-        _ = UpdateGameConfig(resolution: resolution);
+        _ = UpdateGameConfig(resolution: value?.Value);
         _ = ShowChangedFeedback(v => ResolutionSaved = v);
     }
 
     partial void OnSelectedUiScaleOptionChanged(ConfigOption<double>? value)
     {
-        var uiScale = value?.Value;
-        _ = UpdateGameConfig(uiScale: uiScale);
+        _ = UpdateGameConfig(uiScale: value?.Value);
         _ = ShowChangedFeedback(v => UiScaleSaved = v);
     }
 
