@@ -124,14 +124,14 @@ public static class NewsService
         {
             // This relative path resolves against the current working directory, not the app
             // folder.
-            var configPath = "manifest-news.json";
+            var manifestPath = "manifest-news.json";
 
-            await using var fs = File.OpenRead(configPath);
+            await using var fs = File.OpenRead(manifestPath);
             // A malformed local file throws JsonException, which is not caught here, rather than
             // falling back to the cache.
-            var config = await JsonSerializer.DeserializeAsync<NewsManifest>(fs, jsonOptions, ct)
-                         ?? throw new ApplicationException("Failed to deserialize news manifest");
-            return await WithImages(config, ct);
+            var manifest = await JsonSerializer.DeserializeAsync<NewsManifest>(fs, jsonOptions, ct)
+                           ?? throw new ApplicationException("Failed to deserialize news manifest");
+            return await WithImages(manifest, ct);
         }
         catch (Exception e) when (e is DirectoryNotFoundException or FileNotFoundException)
         {
@@ -145,13 +145,13 @@ public static class NewsService
         {
             var baseDir = Path.GetTempPath();
             var dir = Path.Combine(baseDir, AppDomain.CurrentDomain.FriendlyName);
-            var configPath = Path.Combine(dir, "manifest-news.json");
+            var manifestPath = Path.Combine(dir, "manifest-news.json");
 
             // Only a missing folder or file counts as no cache; a corrupt cache throws.
-            await using var fs = File.OpenRead(configPath);
-            var config = await JsonSerializer.DeserializeAsync<NewsManifest>(fs, jsonOptions, ct)
-                         ?? throw new ApplicationException("Failed to deserialize news manifest");
-            return await WithImages(config, ct);
+            await using var fs = File.OpenRead(manifestPath);
+            var manifest = await JsonSerializer.DeserializeAsync<NewsManifest>(fs, jsonOptions, ct)
+                           ?? throw new ApplicationException("Failed to deserialize news manifest");
+            return await WithImages(manifest, ct);
         }
         catch (Exception e) when (e is DirectoryNotFoundException or FileNotFoundException)
         {
@@ -163,14 +163,14 @@ public static class NewsService
     {
         var baseDir = Path.GetTempPath();
         var dir = Path.Combine(baseDir, AppDomain.CurrentDomain.FriendlyName);
-        var configPath = Path.Combine(dir, "manifest-news.json");
+        var manifestPath = Path.Combine(dir, "manifest-news.json");
 
         Directory.CreateDirectory(dir);
 
         // Written aside and then moved over, so an interrupted write leaves the old cache whole.
-        await using (var fs = File.Create(configPath + ".tmp"))
+        await using (var fs = File.Create(manifestPath + ".tmp"))
             await JsonSerializer.SerializeAsync(fs, manifest, jsonOptions, ct);
-        File.Move(configPath + ".tmp", configPath, true);
+        File.Move(manifestPath + ".tmp", manifestPath, true);
     }
 
 
